@@ -5,22 +5,19 @@ using System.Windows.Forms;
 namespace FennoNix
 {
     /// <summary>
-    /// End-user licence agreement, shown once before the first start. Acceptance is stored in
-    /// Config, so later starts go straight to the tray.
+    /// The licence agreement, shown until it is accepted; acceptance is stored in Config.
     /// </summary>
     public class EulaForm : Form
     {
         private const string EulaText =
             "FennoNix End-User License Agreement\r\n\r\n" +
-            "1. FennoNix links the PCs of your desk over your local network so that one mouse and keyboard can drive them all. Use it only on computers you own or are allowed to control.\r\n\r\n" +
-            "2. While FennoNix runs, it reads your mouse and keyboard input and sends it, encrypted with your mesh key, to the PCs of your mesh room. Nothing is sent outside your local network.\r\n\r\n" +
-            "3. The free tier links this PC with one other PC. A PRO license, bought from the publisher, lifts that limit for its term. A license key is for your own desk and may not be shared.\r\n\r\n" +
-            "4. FennoNix is provided \"as is\", without warranty of any kind. The publisher is not liable for any loss that comes from its use.\r\n\r\n" +
-            "By clicking \"I Accept\" you agree to these terms. Click \"Decline\" to exit.";
+            "1. FennoNix lets one mouse and keyboard drive the PCs of your desk over your local network. Use it only on PCs you may control.\r\n\r\n" +
+            "2. While it runs, it reads your input and sends it, encrypted with your mesh key, to the PCs of your mesh room, and nowhere else.\r\n\r\n" +
+            "3. The free tier links this PC with one other PC; a PRO license lifts that limit for its term and is for your own desk only.\r\n\r\n" +
+            "4. FennoNix is provided \"as is\", without warranty of any kind.";
 
         /// <summary>
-        /// True when the EULA was accepted, now or before. False when the user declines or closes
-        /// the dialog.
+        /// True when accepted, now or before; false when declined or closed.
         /// </summary>
         public static bool CheckAndPromptEula()
         {

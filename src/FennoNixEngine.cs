@@ -9,10 +9,9 @@ using System.Windows.Forms;
 namespace FennoNix
 {
     /// <summary>
-    /// Passes mouse and keyboard across the desk. Low-level hooks watch this PC's input: when the
-    /// cursor is held at a border with a machine on that side, input goes to that machine until it
-    /// crosses back. Input from a controlling PC is played here through SendInput. Events the
-    /// engine makes itself are flagged injected by Windows and pass the hooks untouched.
+    /// Low-level hooks watch this PC's input: held at a border with a machine on that side, the
+    /// cursor passes there and input follows it until it crosses back. Input from a controlling PC
+    /// is made here with SendInput; made input is flagged injected and passes the hooks untouched.
     /// </summary>
     public class FennoNixEngine : IDisposable
     {
@@ -32,9 +31,7 @@ namespace FennoNix
 
         private int borderSide;
         private DateTime borderSince;
-        /// <summary>
-        /// The peer being controlled; null while control is on this PC.
-        /// </summary>
+        // The peer being controlled; null while control is on this PC.
         private FlowPeer target;
         private Point virtualPos;
         private Point parkPoint;
@@ -57,8 +54,7 @@ namespace FennoNix
         }
 
         /// <summary>
-        /// Takes the saved border delay and order and the licence's cap. Called again after Save
-        /// &amp; Apply; the hooks are installed once.
+        /// Takes the saved delay and order and the licence's cap; called again by Save &amp; Apply.
         /// </summary>
         public void Start()
         {
@@ -79,9 +75,6 @@ namespace FennoNix
             keyboardHook = SetWindowsHookEx(WH_KEYBOARD_LL, keyboardProc, module, 0);
         }
 
-        /// <summary>
-        /// Keeps a copy of the left-to-right order, and shares it with the peers when it changed.
-        /// </summary>
         public void SetTopologyOrder(List<string> machines)
         {
             string joined = string.Join(",", machines.ToArray());
@@ -120,7 +113,7 @@ namespace FennoNix
             {
                 int x = virtualPos.X + pt.X - parkPoint.X;
                 int y = Math.Max(0, Math.Min(target.ScreenHeight - 1, virtualPos.Y + pt.Y - parkPoint.Y));
-                // Control going home lets this move pass, so the cursor is placed at the border after it.
+                // Going home, this move passes, so the cursor is placed at the border after it.
                 if ((x < 0 || x >= target.ScreenWidth) && !IsLocked && Cross(target.Name, x < 0 ? -1 : 1, y, target.ScreenHeight))
                     return target != null;
                 virtualPos = new Point(Math.Max(0, Math.Min(target.ScreenWidth - 1, x)), y);
@@ -140,15 +133,14 @@ namespace FennoNix
         }
 
         /// <summary>
-        /// Handles one key event of this PC; true swallows it. Two Ctrl presses within 400 ms,
-        /// with no other key between, toggle the lock.
+        /// True swallows the key. Two Ctrl taps within 400 ms, no key between, toggle the lock.
         /// </summary>
         internal bool HandleKey(int message, int vk)
         {
             bool down = message == WM_KEYDOWN || message == WM_SYSKEYDOWN;
             if (vk == VK_LCONTROL || vk == VK_RCONTROL)
             {
-                // A held key repeats its key-down; only a press after a release counts as a tap.
+                // A held key repeats its key-down: only a press after a release is a tap.
                 if (down && !ctrlDown)
                 {
                     bool secondTap = (DateTime.UtcNow - lastCtrlTap).TotalMilliseconds <= DoubleTapMs;
@@ -166,8 +158,7 @@ namespace FennoNix
 
         /// <summary>
         /// Passes control from the machine named from to its neighbour on side (-1 left, 1 right),
-        /// entering at the facing border with y scaled to the neighbour's height. False when the
-        /// desk ends there.
+        /// at the facing border with y scaled; false where the desk ends.
         /// </summary>
         private bool Cross(string from, int side, int y, int fromHeight)
         {
@@ -196,8 +187,8 @@ namespace FennoNix
         }
 
         /// <summary>
-        /// The order kept to this PC and live peers, with at most the licence's number of peers.
-        /// Like the window, this PC and newly seen peers not in the order go on the right.
+        /// The order kept to this PC and live peers, as many as the licence allows. Like the
+        /// window, names missing from the order go on the right.
         /// </summary>
         private List<string> BuildDesk(Dictionary<string, FlowPeer> peers)
         {
@@ -222,9 +213,6 @@ namespace FennoNix
             return names;
         }
 
-        /// <summary>
-        /// Plays what a controlling peer sends, and takes its lock and order.
-        /// </summary>
         private void HandlePacket(string sender, FlowPacketType type, byte[] payload)
         {
             switch (type)
@@ -313,17 +301,13 @@ namespace FennoNix
         private const int INPUT_MOUSE = 0, INPUT_KEYBOARD = 1, KEYEVENTF_KEYUP = 0x2;
         private const int MOUSEEVENTF_MOVE = 0x1, MOUSEEVENTF_WHEEL = 0x800, MOUSEEVENTF_ABSOLUTE = 0x8000;
 
-        /// <summary>
-        /// Each button's down message; its up message is the next one.
-        /// </summary>
+        // Each button's down message; its up message is the next one.
         private static readonly Dictionary<int, FlowMouseButton> MouseButtonDowns = new Dictionary<int, FlowMouseButton>
         {
             { 0x201, FlowMouseButton.Left }, { 0x204, FlowMouseButton.Right }, { 0x207, FlowMouseButton.Middle }, { 0x20B, FlowMouseButton.XButton1 }
         };
 
-        /// <summary>
-        /// SendInput's down flag by FlowMouseButton; each up flag is the down flag shifted left once.
-        /// </summary>
+        // SendInput's down flag by FlowMouseButton; its up flag is the next bit.
         private static readonly int[] MouseDownFlags = { 0, 0x2, 0x8, 0x20, 0x80, 0x80 };
 
         private delegate IntPtr LowLevelProc(int nCode, IntPtr wParam, IntPtr lParam);

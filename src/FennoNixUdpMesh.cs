@@ -21,9 +21,9 @@ namespace FennoNix
     }
 
     /// <summary>
-    /// LAN mesh on UDP 52815. Every packet is AES-encrypted with a key derived from the room and
-    /// access code, so only PCs with the same room and code understand each other. Each PC
-    /// broadcasts a heartbeat with its screen size every second; input goes to one peer by unicast.
+    /// LAN mesh on UDP 52815. Packets are AES-encrypted with a key from the room and access code,
+    /// so only PCs with both the same understand each other. Each PC broadcasts its screen size
+    /// every second; input goes to one peer by unicast.
     /// </summary>
     public class FennoNixUdpMesh : IDisposable
     {
@@ -43,8 +43,7 @@ namespace FennoNix
         public event Action<string, FlowPacketType, byte[]> OnPacket;
 
         /// <summary>
-        /// Replaces any earlier socket, so Save &amp; Apply can call it again with a new room and
-        /// code.
+        /// Replaces any earlier socket; Save &amp; Apply calls it again with the new room and code.
         /// </summary>
         public void Start(string roomId, string accessCode)
         {
@@ -67,7 +66,7 @@ namespace FennoNix
         }
 
         /// <summary>
-        /// Peers heard from in the last few seconds, by machine name, in a new dictionary.
+        /// Peers heard in the last few seconds, by machine name.
         /// </summary>
         public Dictionary<string, FlowPeer> GetPeers()
         {
@@ -96,7 +95,7 @@ namespace FennoNix
             if (udp == null) return;
             byte[] packet = Seal(key, roomId, Environment.MachineName, type, payload);
             try { udp.Send(packet, packet.Length, endPoint); }
-            catch (Exception) { } // closed by a restart, or the network is down: the packet is lost, as UDP may lose it anyway
+            catch (Exception) { } // closed by a restart or no network: lost, as UDP may lose it anyway
         }
 
         private void ReceiveLoop(UdpClient udp)
@@ -122,9 +121,6 @@ namespace FennoNix
             }
         }
 
-        /// <summary>
-        /// Packs ints as the payload of a packet, 4 bytes each.
-        /// </summary>
         internal static byte[] Payload(params int[] values)
         {
             byte[] payload = new byte[values.Length * 4];

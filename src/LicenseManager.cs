@@ -10,14 +10,12 @@ namespace FennoNix
     {
         public bool IsValid { get; set; }
         public LicenseTier Tier { get; set; }
-        /// <summary>
-        /// Set for ProAnnual only.
-        /// </summary>
+        // Set for ProAnnual only.
         public DateTime? ExpiresOn { get; set; }
         public string StatusMessage { get; set; }
 
         /// <summary>
-        /// How many peers the desk may link with this PC: one on the free tier, no cap with PRO.
+        /// How many peers the desk may link with this PC.
         /// </summary>
         public int MaxPeers
         {
@@ -46,7 +44,7 @@ namespace FennoNix
                 LicenseInfo saved = ValidateKey(File.ReadAllText(KeyPath).Trim());
                 if (saved.IsValid) return saved;
             }
-            return new LicenseInfo { Tier = LicenseTier.Free, StatusMessage = "Free tier: links this PC with one other PC. Upgrade to PRO for more devices." };
+            return new LicenseInfo { Tier = LicenseTier.Free, StatusMessage = "Free tier: links this PC with one other PC." };
         }
 
         public static LicenseInfo ValidateKey(string key)
@@ -56,7 +54,7 @@ namespace FennoNix
             byte[] data;
             try { data = Convert.FromBase64String(key); }
             catch (FormatException) { data = new byte[0]; }
-            if (data.Length <= SignatureLength) return Invalid("This license key could not be read. Please check that it was copied whole.");
+            if (data.Length <= SignatureLength) return Invalid("This license key could not be read.");
 
             byte[] payload = new byte[data.Length - SignatureLength];
             byte[] signature = new byte[SignatureLength];
@@ -65,7 +63,7 @@ namespace FennoNix
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
                 rsa.FromXmlString(PublicKeyXml);
-                if (!rsa.VerifyData(payload, "SHA256", signature)) return Invalid("This license key is not genuine: its signature does not match.");
+                if (!rsa.VerifyData(payload, "SHA256", signature)) return Invalid("This license key's signature does not match.");
             }
 
             // The signature is genuine, so the payload is as the seller wrote it.

@@ -225,16 +225,11 @@ static void send_mouse(const MOUSEINPUT *m)
 	int x = m->dx, y = m->dy, d = (int)m->mouseData, n;
 	unsigned f = m->dwFlags, i;
 
-	if (f & 0x1) {	/* MOUSEEVENTF_MOVE, maybe ABSOLUTE */
-		if (f & 0x8000) {
-			x = (int)((x * (int64_t)(w - 1) + 32767) / 65535);
-			y = (int)((y * (int64_t)(h - 1) + 32767) / 65535);
-		}
+	if (f & 0x1) {	/* MOUSEEVENTF_MOVE, always ABSOLUTE here */
+		x = (int)((x * (int64_t)(w - 1) + 32767) / 65535);
+		y = (int)((y * (int64_t)(h - 1) + 32767) / 65535);
 		pthread_mutex_lock(&mu);
-		if (!(f & 0x8000))
-			x += lx, y += ly;
-		lx = x = x < 0 ? 0 : x >= w ? w - 1 : x;
-		ly = y = y < 0 ? 0 : y >= h ? h - 1 : y;
+		lx = x, ly = y;
 		pthread_mutex_unlock(&mu);
 		pend(P_MOVE, x, y, 1);
 		XTestFakeMotionEvent(ctl, scr, x, y, 0);

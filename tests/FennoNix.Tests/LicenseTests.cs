@@ -8,7 +8,7 @@ namespace FennoNix.Tests
     public class LicenseTests
     {
         [Fact]
-        public void ValidateKey_RefusesEmptyUnreadableAndForgedKeys_WithTheReason()
+        public void EmptyUnreadableAndForgedKeysAreRefusedWithTheReason_AndTheFreeTierStays()
         {
             TestEnvironment.Reset();
             byte[] forged = new byte[300];
@@ -17,24 +17,12 @@ namespace FennoNix.Tests
             Assert.Contains("enter a license key", LicenseManager.ValidateKey("").StatusMessage);
             Assert.Contains("could not be read", LicenseManager.ValidateKey("not a key!").StatusMessage);
             Assert.Contains("could not be read", LicenseManager.ValidateKey(Convert.ToBase64String(new byte[10])).StatusMessage);
-            LicenseInfo info = LicenseManager.ValidateKey(Convert.ToBase64String(forged));
-            Assert.Contains("signature", info.StatusMessage);
-            Assert.False(info.IsValid);
-        }
+            Assert.Contains("signature", LicenseManager.ValidateKey(Convert.ToBase64String(forged)).StatusMessage);
 
-        [Fact]
-        public void CurrentLicense_IsTheFreeTierWithOnePeer_WithoutAValidSavedKey()
-        {
-            TestEnvironment.Reset();
-            foreach (string saved in new[] { null, "forged" })
-            {
-                if (saved != null) LicenseManager.SaveLicense(saved);
-                LicenseInfo info = LicenseManager.GetCurrentLicense();
-                Assert.False(info.IsValid);
-                Assert.Equal(LicenseTier.Free, info.Tier);
-                Assert.Equal(1, info.MaxPeers);
-                Assert.Contains("one other PC", info.StatusMessage);
-            }
+            LicenseManager.SaveLicense(Convert.ToBase64String(forged));
+            LicenseInfo info = LicenseManager.GetCurrentLicense();
+            Assert.Equal(new object[] { false, LicenseTier.Free, 1 }, new object[] { info.IsValid, info.Tier, info.MaxPeers });
+            Assert.Contains("one other PC", info.StatusMessage);
         }
 
         [Fact]

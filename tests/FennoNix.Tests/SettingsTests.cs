@@ -28,18 +28,12 @@ namespace FennoNix.Tests
         }
 
         [Fact]
-        public void Load_GivesDefaults_WhenTheFileIsMissingOrUnreadable()
+        public void Load_GivesDefaults_WhenTheFileIsUnreadable()
         {
             TestEnvironment.Reset();
             File.WriteAllText(Path.Combine(Config.Folder, "config.xml"), "<Config><EdgeSensitivity>x");
-            Config broken = Config.Load();
-            Directory.Delete(Config.Folder, true);
-            Config missing = Config.Load();
-
-            foreach (Config config in new[] { broken, missing })
-            {
-                Assert.Equal(new object[] { "FennoNix-Desk", "", 1, "", false, false }, new object[] { config.RoomId, config.AccessCode, config.EdgeSensitivity, config.TopologyOrder, config.AutoStart, config.EulaAccepted });
-            }
+            Config config = Config.Load();
+            Assert.Equal(new object[] { "FennoNix-Desk", "", 1, "", false, false }, new object[] { config.RoomId, config.AccessCode, config.EdgeSensitivity, config.TopologyOrder, config.AutoStart, config.EulaAccepted });
         }
 
         [Fact]

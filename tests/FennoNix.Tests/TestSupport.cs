@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
@@ -12,10 +13,7 @@ using Xunit;
 
 namespace FennoNix.Tests
 {
-    /// <summary>
-    /// Every test runs on the free tier with its own settings folder, and the mesh broadcasts stay
-    /// on this machine.
-    /// </summary>
+    // Every test runs on the free tier with its own settings folder, and the mesh stays on this machine.
     internal static class TestEnvironment
     {
         static TestEnvironment()
@@ -25,7 +23,7 @@ namespace FennoNix.Tests
         }
 
         /// <summary>
-        /// Deletes the saved settings and licence, then saves the given settings.
+        /// Deletes the saved settings and licence, then saves these settings.
         /// </summary>
         public static Config Reset(string order = "", int edgeSensitivity = 0)
         {
@@ -36,7 +34,7 @@ namespace FennoNix.Tests
         }
 
         /// <summary>
-        /// Runs call while a timer clicks the button with the given text in whatever window opens.
+        /// Runs call while a timer clicks the button with that text in any open window.
         /// </summary>
         public static T Answer<T>(string buttonText, Func<T> call)
         {
@@ -44,18 +42,12 @@ namespace FennoNix.Tests
             {
                 clicker.Tick += (s, e) =>
                 {
-                    foreach (Form form in new List<Form>(EnumerateForms()))
-                        foreach (Button button in Find<Button>(form))
-                            if (button.Text == buttonText) button.PerformClick();
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                        Find<Button>(form).ForEach(button => { if (button.Text == buttonText) button.PerformClick(); });
                 };
                 clicker.Start();
                 return call();
             }
-        }
-
-        private static IEnumerable<Form> EnumerateForms()
-        {
-            foreach (Form form in Application.OpenForms) yield return form;
         }
 
         public static List<T> Find<T>(Control parent) where T : Control
@@ -85,8 +77,7 @@ namespace FennoNix.Tests
     }
 
     /// <summary>
-    /// Another PC of the mesh, on its own loopback address: it sends heartbeats and packets to the
-    /// mesh on 127.0.0.1, and reads what the mesh sends it.
+    /// Another PC of the mesh, on its own loopback address, talking to the mesh on 127.0.0.1.
     /// </summary>
     internal sealed class FakePeer : IDisposable
     {
@@ -111,7 +102,7 @@ namespace FennoNix.Tests
         }
 
         /// <summary>
-        /// Announces an 800x600 screen until the mesh lists this peer.
+        /// Sends heartbeats of an 800x600 screen until the mesh lists this peer.
         /// </summary>
         public void Join(FennoNixUdpMesh mesh)
         {
@@ -123,7 +114,7 @@ namespace FennoNix.Tests
         }
 
         /// <summary>
-        /// The payload of the next packet of that type; a timeout fails the test.
+        /// The payload of the next packet of that type; none in 3 s fails the test.
         /// </summary>
         public byte[] Receive(FlowPacketType type)
         {

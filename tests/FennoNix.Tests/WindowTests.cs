@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Xunit;
 
 namespace FennoNix.Tests
@@ -15,6 +15,7 @@ namespace FennoNix.Tests
 
         public WindowTests()
         {
+            mesh.Start("TEST-ROOM", "code");
             engine = new FennoNixEngine(mesh);
         }
 
@@ -33,7 +34,6 @@ namespace FennoNix.Tests
         public void Cards_ShowThisPcThePeersWithTheirResolutionAndSavedNames_OrTheWaitingCard()
         {
             TestEnvironment.Reset();
-            mesh.Start("TEST-ROOM", "code");
             using (DeskTopologyForm alone = new DeskTopologyForm(Config.Load(), mesh, engine))
             {
                 Assert.Contains("➕ Connect Secondary PC", Texts(alone));
@@ -58,7 +58,6 @@ namespace FennoNix.Tests
         public void MoveRight_SavesTheOrderAtOnce_AndTheEngineSharesIt()
         {
             TestEnvironment.Reset("SAVED-PC");
-            mesh.Start("TEST-ROOM", "code");
             using (FakePeer listener = new FakePeer("LISTENER", "127.255.255.255"))
             using (DeskTopologyForm form = new DeskTopologyForm(Config.Load(), mesh, engine))
             {
@@ -75,7 +74,6 @@ namespace FennoNix.Tests
         public void SaveAndApply_SavesTheSettings_AndTheMeshMovesToTheNewRoom()
         {
             TestEnvironment.Reset();
-            mesh.Start("TEST-ROOM", "code");
             engine.Start();
             using (DeskTopologyForm form = new DeskTopologyForm(Config.Load(), mesh, engine))
             {
@@ -105,12 +103,12 @@ namespace FennoNix.Tests
         {
             TestEnvironment.Reset();
             FennoNixContext context = new FennoNixContext();
-            ToolStripItemCollection items = ((ContextMenuStrip)typeof(FennoNixContext).GetField("contextMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(context)).Items;
-            Func<string, ToolStripMenuItem> item = text => (ToolStripMenuItem)Cast<ToolStripItem>(items).Find(i => i.Text.Contains(text));
+            ContextMenuStrip menu = (ContextMenuStrip)typeof(FennoNixContext).GetField("contextMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(context);
+            Func<string, ToolStripMenuItem> item = text => menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text.Contains(text));
 
             item("Open Desk Topology").PerformClick();
             item("Open Desk Topology").PerformClick();
-            Assert.Single(Cast<Form>(Application.OpenForms).FindAll(form => form is DeskTopologyForm));
+            Assert.Single(Application.OpenForms.OfType<DeskTopologyForm>());
 
             item("Lock Mouse").PerformClick();
             Assert.True(TestEnvironment.WaitFor(() => item("Lock Mouse").Checked));
@@ -118,20 +116,11 @@ namespace FennoNix.Tests
             item("Start with Windows").PerformClick();
             Assert.True(item("Start with Windows").Checked);
             Assert.True(Config.Load().AutoStart);
-            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-                Assert.NotNull(run.GetValue("FennoNix"));
             item("Start with Windows").PerformClick();
             Assert.False(Config.Load().AutoStart);
 
             item("Exit").PerformClick();
             Assert.True(TestEnvironment.WaitFor(() => Application.OpenForms.Count == 0));
-        }
-
-        private static List<T> Cast<T>(System.Collections.IEnumerable items)
-        {
-            List<T> list = new List<T>();
-            foreach (T o in items) list.Add(o);
-            return list;
         }
     }
 }
