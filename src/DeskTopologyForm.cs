@@ -67,11 +67,15 @@ namespace FennoNix
             refreshTimer.Tick += (s, e) => RefreshPeersUI();
             refreshTimer.Start();
 
+            // The lock button follows the lock however it is toggled: tray, Ctrl+Ctrl or a peer.
+            _engine.OnLockChanged += UpdateLockBtn;
+
             // Stops the ticks so no refresh runs against controls that are being torn down.
             // RefreshPeersUI also checks IsDisposed.
             FormClosing += (s, e) =>
             {
                 if (refreshTimer != null) refreshTimer.Stop();
+                _engine.OnLockChanged -= UpdateLockBtn;
             };
         }
 

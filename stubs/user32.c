@@ -42,6 +42,8 @@ static pthread_once_t once = PTHREAD_ONCE_INIT;
 static struct { int kind, a, b; long t; } ring[NRING];
 static int head, lx, ly;	/* ring head, last-known pointer position */
 static volatile int started;	/* recording is on */
+static XRecordContext ctx;
+static pthread_t rth;	/* the recording thread, while any hook is set */
 
 /* Remember an event we are about to make (add), or consume a match for one. */
 static int pend(int kind, int a, int b, int add)
@@ -140,9 +142,9 @@ static void record_cb(XPointer arg, XRecordInterceptData *d)
 	XRecordFreeData(d);
 }
 
-static void *record_thread(void *ctx)
+static void *record_thread(void *arg)
 {
-	XRecordEnableContext(rec, (XRecordContext)(uintptr_t)ctx, record_cb, NULL);
+	XRecordEnableContext(rec, ctx, record_cb, NULL);
 	return NULL;
 }
 
@@ -163,8 +165,6 @@ static void start(void)
 {
 	XRecordClientSpec all = XRecordAllClients;
 	XRecordRange *r;
-	XRecordContext ctx = 0;
-	struct timespec ms = {0, 1000000};
 	Window w;
 	int i;
 	unsigned u;
@@ -182,18 +182,25 @@ static void start(void)
 		XFree(r);
 		XSync(ctl, False);
 	}
-	if (!ctx || pthread_create(&th, NULL, record_thread, (void *)(uintptr_t)ctx) ||
-	    pthread_create(&th, NULL, nudge_thread, NULL))
+	if (!ctx || pthread_create(&th, NULL, nudge_thread, NULL))
 		ctl = NULL;
-	for (i = 0; ctl && !started && i < 1000; i++)	/* hooks work on return */
-		nanosleep(&ms, NULL);
 }
 
 void *SetWindowsHookEx(int idHook, HOOKPROC proc, void *hmod, unsigned int threadId)
 {
+	struct timespec ms = {0, 1000000};
+	int i;
+
 	pthread_once(&once, start);
 	if (!ctl || (idHook != 13 && idHook != 14))
 		return NULL;
+	if (!procs[0] && !procs[1]) {	/* first hook: start recording */
+		started = 0;
+		if (pthread_create(&rth, NULL, record_thread, NULL))
+			return NULL;
+		for (i = 0; !started && i < 1000; i++)	/* hooks work on return */
+			nanosleep(&ms, NULL);
+	}
 	procs[idHook - 13] = proc;
 	return (void *)(intptr_t)idHook;
 }
@@ -209,6 +216,11 @@ int UnhookWindowsHookEx(void *hhk)
 	if (id != 13 && id != 14)
 		return 0;
 	procs[id - 13] = NULL;
+	if (!procs[0] && !procs[1]) {	/* last hook: end the thread, which Mono waits for at exit */
+		XRecordDisableContext(ctl, ctx);
+		XSync(ctl, False);
+		pthread_join(rth, NULL);
+	}
 	return 1;
 }
 
