@@ -107,8 +107,6 @@ namespace FennoNix
                 return false;
             }
 
-            FlowMouseButton button;
-            bool down = MouseButtonDowns.TryGetValue(message, out button);
             if (message == WM_MOUSEMOVE)
             {
                 int x = virtualPos.X + pt.X - parkPoint.X;
@@ -123,8 +121,11 @@ namespace FennoNix
             {
                 mesh.Send(target, FlowPacketType.MouseWheel, FennoNixUdpMesh.Payload(mouseData >> 16));
             }
-            else if (down || MouseButtonDowns.TryGetValue(message - 1, out button))
+            else
             {
+                FlowMouseButton button;
+                bool down = MouseButtonDowns.TryGetValue(message, out button);
+                if (!down && !MouseButtonDowns.TryGetValue(message - 1, out button)) return true;
                 // The high word of mouseData tells the X button: 1 or 2.
                 if (button == FlowMouseButton.XButton1) button = (FlowMouseButton)((int)button + (mouseData >> 16) - 1);
                 mesh.Send(target, down ? FlowPacketType.MouseDown : FlowPacketType.MouseUp, new[] { (byte)button });
