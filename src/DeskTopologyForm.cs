@@ -284,7 +284,7 @@ namespace FennoNix
             // Layout is suspended while the cards are cleared and re-added, so the panel lays out
             // once at the end.
             pnlMonitors.SuspendLayout();
-            pnlMonitors.Controls.Clear();
+            while (pnlMonitors.Controls.Count > 0) DisposeCard(pnlMonitors.Controls[0]);
 
             var peers = _mesh.GetPeers();
             foreach (string peerName in peers.Keys)
@@ -335,6 +335,15 @@ namespace FennoNix
             // The engine gets the order on every refresh, including peers found since the last
             // save, without waiting for Save & Apply.
             _engine.SetTopologyOrder(_arrangedMachines);
+        }
+
+        // Disposes a card with its child controls and the fonts set on them; Controls.Clear frees neither.
+        private static void DisposeCard(Control card)
+        {
+            for (int i = card.Controls.Count - 1; i >= 0; i--) DisposeCard(card.Controls[i]);
+            Font own = card.Font != card.Parent.Font ? card.Font : null;
+            card.Dispose();
+            if (own != null) own.Dispose();
         }
 
         private Panel CreateMonitorCard(string title, int w, int h, bool isHost, int index, int totalCount)

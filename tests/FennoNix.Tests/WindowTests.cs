@@ -55,7 +55,7 @@ namespace FennoNix.Tests
         }
 
         [Fact]
-        public void MoveRight_SavesTheOrderAtOnce_AndTheEngineSharesIt()
+        public void MoveRight_SavesTheOrderAtOnce_DisposesTheOldCards_AndTheEngineSharesIt()
         {
             TestEnvironment.Reset("SAVED-PC");
             using (FakePeer listener = new FakePeer("LISTENER", "127.255.255.255"))
@@ -64,7 +64,9 @@ namespace FennoNix.Tests
                 // Buttons click only on a shown window.
                 form.Show();
                 Assert.Equal("SAVED-PC," + Environment.MachineName, Encoding.UTF8.GetString(listener.Receive(FlowPacketType.TopologySync)));
-                TestEnvironment.Find<Button>(form).Find(button => button.Text == "Right ▶").PerformClick();
+                Button right = TestEnvironment.Find<Button>(form).Find(button => button.Text == "Right ▶");
+                right.PerformClick();
+                Assert.True(right.IsDisposed);
                 Assert.Equal(Environment.MachineName + ",SAVED-PC", Config.Load().TopologyOrder);
                 Assert.Equal(Environment.MachineName + ",SAVED-PC", Encoding.UTF8.GetString(listener.Receive(FlowPacketType.TopologySync)));
             }
