@@ -340,7 +340,7 @@ namespace FennoNix
         // Disposes a card with its child controls and the fonts set on them; Controls.Clear frees neither.
         private static void DisposeCard(Control card)
         {
-            for (int i = card.Controls.Count - 1; i >= 0; i--) DisposeCard(card.Controls[i]);
+            while (card.Controls.Count > 0) DisposeCard(card.Controls[0]);
             Font own = card.Font != card.Parent.Font ? card.Font : null;
             card.Dispose();
             if (own != null) own.Dispose();
