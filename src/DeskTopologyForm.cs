@@ -408,7 +408,7 @@ namespace FennoNix
             string name = _arrangedMachines[fromIndex];
             _arrangedMachines.RemoveAt(fromIndex);
             _arrangedMachines.Insert(toIndex, name);
-            _config.TopologyOrder = string.Join(",", _arrangedMachines.ToArray());
+            _config.TopologyOrder = string.Join(",", _arrangedMachines);
             _config.Save();
             RefreshPeersUI();
         }
@@ -423,7 +423,7 @@ namespace FennoNix
             _config.AccessCode = txtAccessCode.Text.Trim();
             // Index 0, 1 or 2 matches the three delay choices in the list.
             _config.EdgeSensitivity = cmbSensitivity.SelectedIndex;
-            _config.TopologyOrder = string.Join(",", _arrangedMachines.ToArray());
+            _config.TopologyOrder = string.Join(",", _arrangedMachines);
             _config.Save();
             _mesh.Start(_config.RoomId, _config.AccessCode);
             _engine.SetTopologyOrder(_arrangedMachines);

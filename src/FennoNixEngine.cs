@@ -77,8 +77,8 @@ namespace FennoNix
 
         public void SetTopologyOrder(List<string> machines)
         {
-            string joined = string.Join(",", machines.ToArray());
-            if (joined == string.Join(",", order.ToArray())) return;
+            string joined = string.Join(",", machines);
+            if (joined == string.Join(",", order)) return;
             order = new List<string>(machines);
             mesh.Broadcast(FlowPacketType.TopologySync, Encoding.UTF8.GetBytes(joined));
         }
