@@ -42,8 +42,7 @@ namespace FennoNix
             // case-sensitive, so "pc1" and "PC1" both stay.
             if (!string.IsNullOrEmpty(_config.TopologyOrder))
             {
-                var orderArr = _config.TopologyOrder.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (var name in orderArr)
+                foreach (var name in _config.TopologyOrder.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (!_arrangedMachines.Contains(name.Trim()))
                         _arrangedMachines.Add(name.Trim());
